@@ -1,0 +1,110 @@
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.GZip;
+using ICSharpCode.SharpZipLib.Tar;
+using System.IO;
+using System;
+using System.Xml;
+using System.Xml.Xsl;
+
+namespace zalnotor.Actions
+{
+    /// <summary>
+    /// Repacks entries whose contents are virtual-directory settings, passing each one through the
+    /// vdirs style sheet on its way into the output zip.
+    /// </summary>
+    class VdirsArchiveActionItem : ArchiveActionItem
+    {
+        private ArchiveActionUtils.PipeDelegate m_pipeDelegate;
+
+        public VdirsArchiveActionItem(ArchiveAction action, bool isDir, string sourcePath) : base(action, isDir, sourcePath)
+        {
+            m_pipeDelegate = new ArchiveActionUtils.PipeDelegate(VdirsConfigTransform);
+        }
+
+        /// <summary>
+        /// Reads source XML from inStream and writes the transformed result to outStream without an
+        /// XML declaration; the style sheet is loaded from an embedded resource on every call.
+        /// </summary>
+        public static void VdirsConfigTransform(System.IO.Stream outStream, System.IO.Stream inStream)
+        {
+            XmlReader reader = XmlReader.Create(inStream);
+            XmlWriterSettings settings = new XmlWriterSettings();
+            settings.OmitXmlDeclaration = true;
+            XmlWriter writer = XmlWriter.Create(outStream, settings);
+
+            using (Stream resource = Converter.GetResourceStream("zalnotor.xsl.vdirs.xsl", true))
+            {
+                XslCompiledTransform transformObj = new XslCompiledTransform();
+                transformObj.Load(new XmlTextReader(resource), null, null);
+
+                // Execute the transformation.
+                transformObj.Transform(reader, writer);
+            }
+        }
+
+        /// <summary>
+        /// Target directory is the source path itself for a directory item, otherwise its parent; a
+        /// non-empty arcPath is prefixed so the entry lands under that subtree of the output.
+        /// </summary>
+        override public void RepackItem(ZipInputStream archive, ZipEntry entry)
+        {
+            string directory;
+            if (m_isDir)
+            {
+                directory = m_sourcePath;
+            }
+            else
+            {
+                directory = Path.GetDirectoryName(m_sourcePath);
+            }
+
+            if (!string.IsNullOrEmpty(m_arcPath))
+            {
+                directory = Path.Combine(m_arcPath, directory);
+            }
+
+            ArchiveActionUtils.WriteEntry(m_action.ZipOut, 
+                                          archive,
+                                          entry,
+                                          directory,
+                                          m_pipeDelegate);
+        }
+    }
+
+    /// <summary>
+    /// представляет элемент задачи - вложить в архивируемый файл переданные
+    /// данные в формате string
+    /// </summary>
+    class ArchiveActionMemoryItem: IArchiveActionItem
+    {
+        private string m_data;
+        private string m_archName;
+        private bool m_isRepacked = false;
+        private ArchiveAction m_action;
+
+        public ArchiveActionMemoryItem(ArchiveAction action, string archName, string data)
+        {
+            m_action = action;
+            m_data = data;
+            m_archName = archName;
+        }
+
+        /// <summary>
+        /// Wants exactly one repack regardless of name or position, so the string is written once,
+        /// at the first chance the action offers.
+        /// </summary>
+        public bool RepackNeeded(string name, long position)
+        {
+            return !m_isRepacked;
+        }
+
+        /// <summary>
+        /// Archive and entry are ignored; only the stored string is written under m_archName.
+        /// </summary>
+        public void RepackItem(ZipInputStream archive, ZipEntry entry)
+        {
+            ArchiveActionUtils.WriteEntryData(m_action.ZipOut, m_archName, m_data);
+            m_isRepacked = true;
+        }
+    }
+}

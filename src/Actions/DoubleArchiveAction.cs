@@ -1,0 +1,171 @@
+using System.Collections.Generic;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Tar;
+using ICSharpCode.SharpZipLib.GZip;
+
+namespace zalnotor.Actions
+{
+    /// <summary>
+    /// Factory helpers; the overloads with a source also register it as the first item of the
+    /// action.
+    /// </summary>
+    static class DoubleArchiveActionCreator
+    {
+        /// <summary>
+        /// Создает задачу, производящую архивацию данных из архива в архиваю
+        /// Путь к архиву на диске задается первым би псоследним параметром
+        /// </summary>
+        /// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
+        /// <returns>Созданная задача</returns>
+        public static DoubleArchiveAction Create(string destinationPath)
+        {
+            DoubleArchiveAction result = new DoubleArchiveAction(destinationPath);
+            return result;
+        }
+
+        /// <summary>
+        /// Создает задачу, производящую архивацию данных из архива в архиваю
+        /// Путь к архиву на диске задается первым би псоследним параметром
+        /// </summary>
+        /// <param name="sourcePath">путь к папке или архиву, из которых нужно брать архивируемые файлы</param>
+        /// <param name="isDir">параметр, указывающий, является ли источник - папокй или файлом</param>
+        /// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
+        /// <returns>Созданная задача</returns>
+        public static DoubleArchiveAction Create(string sourcePath, bool isDir, string destinationPath)
+        {
+            DoubleArchiveAction result = new DoubleArchiveAction(isDir, destinationPath);
+            result.AddItem(isDir, sourcePath);
+            return result;
+        }
+
+        /// <summary>
+        /// Создает задачу, производящую архивацию данных из архива в архиваю
+        /// Путь к архиву на диске задается первым би псоследним параметром
+        /// </summary>
+        /// <param name="sourcePath">путь к папке или архиву, из которых нужно брать архивируемые файлы</param>
+        /// <param name="isDir">параметр, указывающий, является ли источник - папокй или файлом</param>
+        /// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
+        /// <returns>Созданная задача</returns>
+        public static DoubleArchiveAction Create(string sourcePath, bool isDir, string destinationPath, string arcPath)
+        {
+            DoubleArchiveAction result = new DoubleArchiveAction(isDir, destinationPath);
+            result.AddItem(isDir, sourcePath, arcPath);
+            return result;
+        }
+    }
+
+    /// <summary>
+    /// Класс, позволяющий вложить файлы описанные в этой группе в файл,
+    /// описанный в другой группе(или последовательность групп).
+    /// Достигается это за счет использования повторной записи файлов.
+    /// </summary>
+    sealed class DoubleArciveActionItemGroup : ArchiveActionItem
+    {
+        private readonly string m_groupName;
+        private DoubleArchiveAction m_action;
+
+        string m_nameForRepack;
+        long m_positionForRepack;
+        ZipInputStream m_inputStream;
+
+        public string GroupName
+        {
+            get
+            {
+                return m_groupName;
+            }
+        }
+
+        private List<IArchiveActionItem> m_grouppedItems = new List<IArchiveActionItem>();
+        private List<IArchiveActionItem> m_grouppedMemoryItems = new List<IArchiveActionItem>();
+        private List<ZipEntry> m_entriesToWrite = new List<ZipEntry>();
+
+        public DoubleArciveActionItemGroup(DoubleArchiveAction action, string groupName)
+            : base(action, false, null)
+        {
+            m_action = action;
+            m_groupName = groupName;
+        }
+
+
+        /// <summary>
+        /// Перепаковка требуется, если хотя бы одна из групп вложенных файлов хочет перепаковки
+        /// </summary>
+        override public bool RepackNeeded(string name, long position)
+        {
+            foreach (IArchiveActionItem item in m_grouppedItems)
+            {
+                if (item.RepackNeeded(name, position))
+                {
+                    m_nameForRepack = name;
+                    m_positionForRepack = position;
+
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Nothing is written here; the entry and its stream are only recorded so Flush can write
+        /// them later, after the group's own archive has been started.
+        /// </summary>
+        override public void RepackItem(ZipInputStream archive, ZipEntry entry)
+        {
+            foreach (IArchiveActionItem item in m_grouppedItems)
+            {
+                if (item.RepackNeeded(m_nameForRepack, m_positionForRepack))
+                {
+                    m_entriesToWrite.Add(entry);
+                    m_inputStream = archive;
+                    break;
+                }
+            }
+        }
+
+        public void AddMemoryItem(string archName, string data)
+        {
+            m_grouppedMemoryItems.Add(new ArchiveActionMemoryItem(m_action, archName, data));
+        }
+
+        public void AddItem(string archivePath, bool isDir, string sourcePath)
+        {
+            m_grouppedItems.Add(new ArchiveActionItem(m_action, isDir, sourcePath, archivePath));
+        }
+
+        /// <summary>
+        /// Writes the collected entries, then the memory items, into the group's archive; must run
+        /// after every entry of the source has been seen.
+        /// </summary>
+        public void Flush()
+        {
+            foreach (ZipEntry zipEntry in m_entriesToWrite)
+            {
+                foreach (IArchiveActionItem archItem in m_grouppedItems)
+                {
+                    // Uses the name and position stored by the last positive RepackNeeded, not
+                    // each entry's own values, so every item matching that pair repacks every
+                    // collected entry.
+                    if (archItem.RepackNeeded(m_nameForRepack, m_positionForRepack))
+                    {
+                        // Seeks back to the entry's offset in the source and rereads its header so
+                        // the item reads that entry's data rather than wherever the stream was
+                        // left.
+                        m_inputStream.Position = zipEntry.Offset;
+                        m_inputStream.ResetEntry();
+                        m_inputStream.GetNextEntry(false);
+                        archItem.RepackItem(m_inputStream, zipEntry);
+                    }
+                }
+            }
+
+            // Memory items run after the file entries; each writes its string once and sets its
+            // flag, so a second Flush skips them.
+            foreach (ArchiveActionMemoryItem memItem in m_grouppedMemoryItems)
+            {
+                memItem.RepackItem(m_inputStream, null);
+            }
+        }
+    }
+}
