@@ -1,6 +1,4 @@
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.GZip;
-using ICSharpCode.SharpZipLib.Tar;
 using System.IO;
 using System;
 using System.Xml;

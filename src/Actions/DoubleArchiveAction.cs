@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Tar;
-using ICSharpCode.SharpZipLib.GZip;
 
 namespace zalnotor.Actions
 {
