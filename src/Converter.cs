@@ -52,15 +52,15 @@ namespace zalnotor
             string from = parser["--source"];
             if(null != from)
             {
-              // Trailing quotes are trimmed and forward slashes become backslashes, so "C:/a//b\""
-              // becomes C:\a\b. The result is not checked for null before it is opened or
-              // combined.
-              from = from.TrimEnd('"').Replace('/', '\\').Replace("\\\\", "\\");
+              // Trailing quotes are trimmed and forward slashes become the system's separator, so
+              // on Windows "C:/a//b\"" becomes C:\a\b. The result is not checked for null before it
+              // is opened or combined.
+              from = from.TrimEnd('"').Replace('/', Path.DirectorySeparatorChar).Replace("\\\\", "\\");
             }
             string to = parser["--destination"];
             if(null != to)
             {
-              to = to.TrimEnd('"').Replace('/', '\\').Replace("\\\\", "\\");
+              to = to.TrimEnd('"').Replace('/', Path.DirectorySeparatorChar).Replace("\\\\", "\\");
             }
             string dumpTimeStamp = "";
             if(parser.Contains("--dumptimestamp"))
