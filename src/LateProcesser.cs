@@ -123,9 +123,10 @@ namespace zalnotor
                                 ReaderObjectDescriptor descriptor = ReaderObjectDescriptor.Read(reader,
                                     new List<ReaderObjectDescriptor>(descriptors.ToArray()));
                                 reader.MoveToElement();
-                                // Empty elements produce no EndElement node, so their names are
-                                // never pushed. This keeps the push and pop of names balanced.
-                                if (!reader.IsEmptyElement)
+                                // Empty elements produce no EndElement node, and processElement
+                                // consumes the end tags of limit, cron and vdirs, so their names
+                                // are never pushed. This keeps the push and pop of names balanced.
+                                if (!reader.IsEmptyElement && reader.Name != "limit" && reader.Name != "cron" && reader.Name != "vdirs")
                                 {
                                     elementNames.Push(reader.Name);
                                 }
