@@ -135,7 +135,9 @@ namespace zalnotor
 
                                 writeContext(reader);
 
-                                if (descriptor != null)
+                                // Like its name, an empty element's descriptor is not pushed, since
+                                // no EndElement would pop it.
+                                if (descriptor != null && !reader.IsEmptyElement)
                                 {
                                     descriptors.Push(descriptor);
                                     currentPath = descriptor.PathFromRoot;
@@ -823,7 +825,8 @@ namespace zalnotor
 
                             ReaderObjectDescriptor descriptor = ReaderObjectDescriptor.Read(reader,
                                                                                             descriptors.ToArray());
-                            if (descriptor != null)
+                            // An empty element has no EndElement to pop its descriptor.
+                            if (descriptor != null && !reader.IsEmptyElement)
                             {
                                 descriptors.Push(descriptor);
                             }
