@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 namespace zalnotor.Tests;
@@ -45,14 +47,15 @@ public class JobTests
         Assert.Contains("The resulting archive's file name is \"converted_info_2401011200.xml\"", output);
         Assert.Contains($"--convert -source \"{Path.Combine("out", "x", "converted_info_2401011200.xml")}\"", output);
 
-        Assert.NotNull(System.Xml.Linq.XDocument.Load(Path.Combine(dest, "converted_info_2401011200.xml")).Root.Element("server"));
+        Assert.NotNull(XDocument.Load(Path.Combine(dest, "converted_info_2401011200.xml")).Root.Element("server"));
         string domain = Path.Combine(dest, Backup.Domain);
-        foreach (string info in new[] { "clients/jdoe/converted_jdoe", $"{Backup.Domain}/converted_example.com", $"{Backup.Domain}/databases/shopdb/converted_shopdb" })
+        foreach (var (info, element) in new[] { ("clients/jdoe/converted_jdoe", "client"), ($"{Backup.Domain}/converted_example.com", "domain"), ($"{Backup.Domain}/databases/shopdb/converted_shopdb", "database") })
         {
-            var root = System.Xml.Linq.XDocument.Load(Path.Combine(dest, info + "_info_2401011200.xml")).Root;
+            XElement root = XDocument.Load(Path.Combine(dest, info + "_info_2401011200.xml")).Root;
             Assert.Equal("migration-dump", root.Name.LocalName);
+            Assert.Equal(element, root.Elements().Single().Name.LocalName);
         }
-        using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(domain, "phosting", "converted_docroot_2401011200.zip")))
+        using (var zip = ZipFile.OpenRead(Path.Combine(domain, "phosting", "converted_docroot_2401011200.zip")))
         {
             Assert.Equal(new[] { "index.html" }, zip.Entries.Select(e => e.FullName));
         }
