@@ -15,8 +15,9 @@ internal sealed class Backup
     public const string Domain = "clients/jdoe/domains/example.com";
 
     private static readonly string s_stubs = FindStubs(AppContext.BaseDirectory);
+    private static readonly string s_root = CreateRoot();
 
-    public readonly string Dir = Directory.CreateTempSubdirectory("pre9-test-").FullName;
+    public readonly string Dir = Directory.CreateDirectory(Path.Combine(s_root, Guid.NewGuid().ToString("N"))).FullName;
     public string Zip => Path.Combine(Dir, "backup.zip");
     public string Out => Path.Combine(Dir, "out");
 
@@ -114,6 +115,14 @@ internal sealed class Backup
     {
         using ZipArchive zip = ZipFile.OpenRead(Path.Combine(Out, path));
         return zip.Entries.Select(e => e.FullName).ToArray();
+    }
+
+    /// <summary>One folder for the backups of this run, removed when the run ends.</summary>
+    private static string CreateRoot()
+    {
+        string root = Directory.CreateTempSubdirectory("pre9-tests-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (sender, args) => Directory.Delete(root, true);
+        return root;
     }
 
     private static string FindStubs(string dir)
