@@ -27,7 +27,7 @@ internal sealed class Backup
         return $"<psadump {version}><server><ip>127.0.0.1</ip></server><client name=\"jdoe\" id=\"1\"><domain name=\"example.com\" id=\"1\">{domainXml}</domain></client></psadump>";
     }
 
-    /// <summary>A dump element of a content-file: the folder or file arcname of the backup.</summary>
+    /// <summary>A content element whose one cid, with these attributes, holds the backup folder arcname.</summary>
     public static string Content(string arcname, string attributes = "")
     {
         return $"<content><cid {attributes}><content-file><dump arcname=\"{arcname}\" type=\"directory\"/></content-file></cid></content>";
