@@ -581,7 +581,7 @@ namespace zalnotor
                                                                                  relativeFilePath], relativeFilePath);
                             }
 
-                            m_mailsystemIndependentContentAction.AddItem("", false, "MailContent\\MailMigrator.xml");
+                            m_mailsystemIndependentContentAction.AddItem("", false, "MailContent/MailMigrator.xml");
 
                             setCidPath(m_contentPath, cid);
                             // Mailbox cids point at the shared mailsystem zip rather than a zip of

@@ -65,11 +65,11 @@ public class ConversionRuleTests
         string domain = "<mailsystem>" + Backup.Content("mail/example.com", "type=\"mailmsg\"") + Backup.Content("attach/example.com", "type=\"attaches\"")
             + "<mailuser name=\"info\"><mailbox>" + Backup.Content("mail/example.com/info", "type=\"mailmsg\"") + "</mailbox>"
             + "<autoresponders>" + Backup.Content("attach/example.com/info", "type=\"attaches\"") + "</autoresponders></mailuser></mailsystem>";
-        Backup backup = new Backup(Backup.Dump(domain), "mail/example.com/info/cur/1.eml", "attach/example.com/info/a.bin");
+        Backup backup = new Backup(Backup.Dump(domain), "mail/example.com/info/cur/1.eml", "attach/example.com/info/a.bin", "MailContent/MailMigrator.xml");
         Assert.Equal(0, backup.Convert().Code);
 
         string mail = $"converted_example.com_mailmsg_{Ts}.zip", attaches = $"converted_example.com_attaches_{Ts}.zip";
-        Assert.Equal(new[] { "info@example.com/cur/1.eml" }, backup.Entries($"{Backup.Domain}/{mail}"));
+        Assert.Equal(new[] { "info@example.com/cur/1.eml", "MailMigrator.xml" }, backup.Entries($"{Backup.Domain}/{mail}"));
         Assert.Equal(new[] { "info@example.com/a.bin" }, backup.Entries($"{Backup.Domain}/{attaches}"));
         Assert.Equal(new[] { mail, attaches, mail, attaches }, backup.DomainXml().Descendants("content-file").Select(f => f.Value));
     }
