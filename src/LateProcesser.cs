@@ -123,9 +123,10 @@ namespace zalnotor
                                 ReaderObjectDescriptor descriptor = ReaderObjectDescriptor.Read(reader,
                                     new List<ReaderObjectDescriptor>(descriptors.ToArray()));
                                 reader.MoveToElement();
-                                // Empty elements produce no EndElement node, and processElement
-                                // consumes the end tags of limit, cron and vdirs, so their names
-                                // are never pushed. This keeps the push and pop of names balanced.
+                                // Empty elements produce no EndElement node, and the end tags of
+                                // limit, cron and vdirs are passed by processElement and the Read
+                                // below, so their names are never pushed. This keeps the push and
+                                // pop of names balanced.
                                 if (!reader.IsEmptyElement && reader.Name != "limit" && reader.Name != "cron" && reader.Name != "vdirs")
                                 {
                                     elementNames.Push(reader.Name);
@@ -180,7 +181,9 @@ namespace zalnotor
                             }
                             break;
                         case XmlNodeType.Text:
-                            // The text of a password element is decrypted before it is written.
+                        case XmlNodeType.CDATA:
+                            // CDATA is written as plain text. The text of a password element is
+                            // decrypted before it is written.
                             // writeContext records lastElementName before any text node is
                             // reached.
                             if (m_readerContext["lastElementName"] == "password")
@@ -278,6 +281,7 @@ namespace zalnotor
                     }
                     break;
                 case XmlNodeType.Text:
+                case XmlNodeType.CDATA:
                     m_readerContext["lastText"] = reader.Value;
                     break;
             }
@@ -389,9 +393,8 @@ namespace zalnotor
         /// </summary>
         private IList<XmlNode> splitCids(XmlNode cid, string lastElementName)
         {
-            // The "//" expression searches the whole owner document rather than just this cid, so
-            // it finds the first content-file anywhere in the document.
-            XmlNode contentDescr = cid.SelectSingleNode("//content-file");
+            // Only this cid's own content-file decides whether it is split.
+            XmlNode contentDescr = cid.SelectSingleNode("./content-file");
             if (contentDescr == null)
             {
                 return null;
@@ -457,16 +460,15 @@ namespace zalnotor
         {
 
             XmlNode cidClone = cid.Clone();
-            // Again this is a document-wide search. The arcname on the original is read, and the
-            // clone's arcname gets the subdirectory appended. For example, "dom" with "httpdocs"
-            // becomes "dom\\httpdocs".
-            XmlNode arcnameNode = cid.SelectSingleNode("//content-file/dump/@arcname");
+            // The arcname on the original is read, and the clone's arcname gets the subdirectory
+            // appended. For example, "dom" with "httpdocs" becomes "dom\\httpdocs".
+            XmlNode arcnameNode = cid.SelectSingleNode("./content-file/dump/@arcname");
             if (arcnameNode == null)
             {
                 Log.Write(LogType.error, "Attribute 'arcname' not found on descendants of element 'cid'");
                 return cidClone;
             }
-            XmlNode arcName = cidClone.SelectSingleNode("//content-file/dump/@arcname");
+            XmlNode arcName = cidClone.SelectSingleNode("./content-file/dump/@arcname");
             if (arcName == null)
             {
                 Log.Write(LogType.error, "Attribute 'arcname' not found on descendants of new element 'cid'");
@@ -975,6 +977,7 @@ namespace zalnotor
                             }
                             break;
                         case XmlNodeType.Text:
+                        case XmlNodeType.CDATA:
                             writer.WriteString(reader.Value);
 
                             if (!reader.Read())
@@ -1037,8 +1040,8 @@ namespace zalnotor
             string objectIdFile = Path.Combine(discoveredDir, "objectid_" + elementDescriptor.ObjectGuidName);
             createFile(objectIdFile);
 
-            // The size counts only files registered through SetFileSize or written here whose path
-            // starts with dir. This is a plain string-prefix match.
+            // The size counts only files registered through SetFileSize or written here that lie
+            // under dir.
             string sizeFile = Path.Combine(discoveredDir, "size_" + CollectSize(dir));
             createFile(sizeFile);
 
@@ -1059,7 +1062,7 @@ namespace zalnotor
             long ret = 0;
             foreach (var fileSize in m_fileSizes)
             {
-                if (fileSize.Key.StartsWith(dir))
+                if (fileSize.Key.StartsWith(dir + Path.DirectorySeparatorChar))
                 {
                     ret += fileSize.Value;
                 }
@@ -1204,9 +1207,9 @@ namespace zalnotor
 
         private void processCronElement(XmlReader reader, XmlWriter writer, ReaderObjectDescriptor elementDescriptor)
         {
-            // ReadElementContentAsString consumes the whole cron element and leaves the reader on
-            // the following node. No end tag is written for it.
-            string innerFileName = reader.ReadElementContentAsString();
+            // ReadString takes the file name and leaves the reader on the cron end tag, so the
+            // caller's next Read moves past the element. No end tag is written for it.
+            string innerFileName = reader.ReadString();
             // When the entry is missing, nothing is written for the cron element, so it is dropped
             // from the output.
             if (!m_entriesPositions.ContainsKey(innerFileName))
@@ -1222,11 +1225,11 @@ namespace zalnotor
             m_zip.ResetEntry();
             m_zip.GetNextEntry(false);
 
-            // The entry is read as text and re-encoded as ASCII before Base64. Characters outside
-            // ASCII become '?' in the output.
+            // The entry is read as text and re-encoded as UTF-8 before Base64, so characters
+            // outside ASCII are kept.
             string stringData = new StreamReader(m_zip).ReadToEnd();
             writer.WriteElementString(
-                "cron", Convert.ToBase64String(Encoding.ASCII.GetBytes(stringData)));
+                "cron", Convert.ToBase64String(Encoding.UTF8.GetBytes(stringData)));
         }
 
         private void processVdirsElement(XmlReader reader, XmlWriter writer, ReaderObjectDescriptor elementDescriptor)
@@ -1248,9 +1251,12 @@ namespace zalnotor
             new StreamReader(m_zip).ReadToEnd();
 
             writer.WriteStartElement("virtual-directories");
-            // WriteNode copies the current vdirs node with its attributes and advances the reader
-            // past it.
-            writer.WriteNode(reader, true);
+            // WriteNode copies the vdirs node with its attributes through a subtree reader, which
+            // leaves the reader on the element's last node for the caller's next Read.
+            using (XmlReader vdirs = reader.ReadSubtree())
+            {
+                writer.WriteNode(vdirs, true);
+            }
             writer.WriteEndElement();
         }
 

@@ -18,8 +18,10 @@ public class ConversionRuleTests
     [Fact]
     public void HostingContentIsSplitIntoOneArchivePerFolder()
     {
-        // Limits before the content must not hide that the content is the phosting's.
-        string domain = "<phosting><limits><limit name=\"disk_space\">100</limit></limits>" + Backup.Content("example.com") + "</phosting>"
+        // Limits before the content must not hide that the content is the phosting's, nor a cid
+        // that is not split that the next one is.
+        string errorDocs = "<content><cid><content-file><errordocs file=\"example.com/error_docs.tgz\"/></content-file></cid>";
+        string domain = "<phosting><limits><limit name=\"disk_space\">100</limit></limits>" + Backup.Content("example.com").Replace("<content>", errorDocs) + "</phosting>"
             + "<subdomain name=\"blog\">" + Backup.Content("example.com") + "</subdomain>"
             + "<anonftp>" + Backup.Content("example.com") + "</anonftp>";
         string[] folders = { "httpdocs", "httpsdocs", "cgi-bin", "private", "statistics/anon_ftpstat", "statistics/ftpstat", "statistics/webstat", "anon_ftp/pub", "anon_ftp/incoming" };
@@ -35,7 +37,7 @@ public class ConversionRuleTests
         Assert.Equal(new[] { "b.txt" }, backup.Entries($"{Backup.Domain}/subdomains/blog/converted_blog_docroot_{Ts}.zip"));
         Assert.Equal(new[] { "a.txt" }, backup.Entries($"{Backup.Domain}/converted_example.com_ftp_pub_{Ts}.zip"));
         Assert.Equal(new[] { "a.txt" }, backup.Entries($"{Backup.Domain}/converted_example.com_ftp_incoming_{Ts}.zip"));
-        Assert.Equal(types.Concat(types).Append("ftp_pub").Append("ftp_incoming"),
+        Assert.Equal(types.Prepend("error_docs").Concat(types).Append("ftp_pub").Append("ftp_incoming"),
                      backup.DomainXml().Descendants("cid").Select(c => (string)c.Attribute("type")));
     }
 
