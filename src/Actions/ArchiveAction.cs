@@ -27,13 +27,13 @@ namespace zalnotor.Actions
 
         /// <summary>
         /// Separators are normalised on both sides so that "a\b" and "a/b" compare equal. The
-        /// position argument is not used here. The directory test is a plain prefix test, so a
-        /// source path of "www" also matches "wwwroot/x".
+        /// position argument is not used here. The directory test compares whole folder names, so
+        /// a source path of "www" does not match "wwwroot/x".
         /// </summary>
         public virtual bool RepackNeeded(string name, long position)
         {
             if (m_isDir)
-                return name.Replace('\\', '/').StartsWith(m_sourcePath.Replace('\\', '/'));
+                return (name.Replace('\\', '/') + "/").StartsWith(m_sourcePath.Replace('\\', '/').TrimEnd('/') + "/");
             return name.Replace('\\', '/') == m_sourcePath.Replace('\\', '/');
         }
     }
@@ -58,8 +58,8 @@ namespace zalnotor.Actions
     }
 
     /// <summary>
-    /// Strips the source directory from each entry name and writes the remainder. The arcPath value
-    /// only widens the stripped prefix; it never adds a prefix to the output name.
+    /// Strips the source directory from each entry name and writes the remainder, under arcPath
+    /// when one is given.
     /// </summary>
     internal class ArchiveActionItem : FileSystemArchiveActionItem
     {
@@ -91,18 +91,14 @@ namespace zalnotor.Actions
                 prefix = Path.GetDirectoryName(m_sourcePath);
             }
 
-            if (!string.IsNullOrEmpty(m_arcPath))
-            {
-                // Path.Combine uses '\' on Windows. The prefix test in WriteEntry normalises
-                // separators, so the combined prefix still matches names that use '/'.
-                prefix = Path.Combine(m_arcPath, prefix);
-            }
-
+            // A non-empty arcPath is the item's folder in the destination archive, so the
+            // remainder of each name is written under it.
             ArchiveActionUtils.WriteEntry(
                 m_action.ZipOut,
                 archive,
                 entry,
-                prefix);
+                prefix,
+                m_arcPath);
         }
     }
 
