@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 
 using ICSharpCode.SharpZipLib.Zip;
@@ -70,8 +71,8 @@ namespace zalnotor.Actions
 		/// </summary>
 		public override void Close()
 		{
-			// Export items
-			foreach (DoubleArciveActionItemGroup actionItem in m_items)
+			// Export the groups; the ordinary items were written into the outer archive already
+			foreach (DoubleArciveActionItemGroup actionItem in m_items.OfType<DoubleArciveActionItemGroup>())
 			{
 				// Create entry
 				base.ZipOut.PutNextEntry(new ZipEntry(ZipEntry.CleanName(actionItem.GroupName + "/arc")));

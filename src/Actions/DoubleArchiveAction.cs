@@ -142,10 +142,9 @@ namespace zalnotor.Actions
             {
                 foreach (IArchiveActionItem archItem in m_grouppedItems)
                 {
-                    // Uses the name and position stored by the last positive RepackNeeded, not
-                    // each entry's own values, so every item matching that pair repacks every
-                    // collected entry.
-                    if (archItem.RepackNeeded(m_nameForRepack, m_positionForRepack))
+                    // Each collected entry goes only to the items that want its own name and
+                    // position.
+                    if (archItem.RepackNeeded(zipEntry.Name, zipEntry.Offset))
                     {
                         // Seeks back to the entry's offset in the source and rereads its header so
                         // the item reads that entry's data rather than wherever the stream was
