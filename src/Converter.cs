@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Xsl;
 using ICSharpCode.SharpZipLib.Zip;
@@ -53,14 +54,14 @@ namespace zalnotor
             if(null != from)
             {
               // Trailing quotes are trimmed and forward slashes become the system's separator, so
-              // on Windows "C:/a//b\"" becomes C:\a\b. The result is not checked for null before it
-              // is opened or combined.
-              from = from.TrimEnd('"').Replace('/', Path.DirectorySeparatorChar).Replace("\\\\", "\\");
+              // on Windows "C:/a//b\"" becomes C:\a\b, while the leading \\ of a share path
+              // stays. The result is not checked for null before it is opened or combined.
+              from = Regex.Replace(from.TrimEnd('"').Replace('/', Path.DirectorySeparatorChar), @"(?<=.)\\\\", @"\");
             }
             string to = parser["--destination"];
             if(null != to)
             {
-              to = to.TrimEnd('"').Replace('/', Path.DirectorySeparatorChar).Replace("\\\\", "\\");
+              to = Regex.Replace(to.TrimEnd('"').Replace('/', Path.DirectorySeparatorChar), @"(?<=.)\\\\", @"\");
             }
             string dumpTimeStamp = "";
             if(parser.Contains("--dumptimestamp"))
