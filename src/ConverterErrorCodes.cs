@@ -11,7 +11,7 @@ namespace zalnotor
         /// <summary>Unknown error</summary>
         public const int UnknownError = 1;        
         /// <summary>Error reading XML from dump source file</summary>
-        public const int XmlAttributeReadingError = 3;
+        public const int XmlAttributeReadingError = 2;
         /// <summary>Wrong structure of XML in dump source file</summary>
         public const int WrongXmlStructure = 3;        
 
