@@ -74,13 +74,17 @@ namespace zalnotor
                     {
                         saNode.RemoveChild(refPkgNode);
                         XmlNode pkgNode;
-                        // A reference without a value attribute is dropped with no package linked.
+                        // A reference without a value attribute, or to a package missing from the
+                        // dump, is dropped with no package linked.
                         if (refPkgNode.Attributes["value"] != null)
                         {
                             pkgNode = doc.SelectSingleNode(string.Format("//siteapppackage[@id='{0}']",
                                 refPkgNode.Attributes["value"].Value));
 
-                            LinkPkg(saNode, pkgNode);
+                            if (pkgNode != null)
+                            {
+                                LinkPkg(saNode, pkgNode);
+                            }
                             MarkSiteAppNode(saNode, GetPkgNode(saNode));
                         }
                     }
@@ -333,7 +337,7 @@ namespace zalnotor
             XmlNode foundPkgNode = pkgNode;
 
             // Find last version of package
-            foreach (XmlNode node in m_doc.SelectNodes(string.Format("//siteapppackages[@name='{0}'][@version='{1}'][@release='{2}']", name, version, release)))
+            foreach (XmlNode node in m_doc.SelectNodes(string.Format("//siteapppackage[@name='{0}'][@version='{1}'][@release]", name, version)))
             {
                 int rint2 = 0;
                 int.TryParse(node.Attributes["release"].Value, out rint2);
@@ -341,7 +345,7 @@ namespace zalnotor
                 if (rint2 > rint)
                 {
                     rint = rint2;
-                    foundPkgNode = pkgNode;
+                    foundPkgNode = node;
                 }
             }
 
