@@ -18,8 +18,8 @@ public class ConversionRuleTests
     [Fact]
     public void HostingContentIsSplitIntoOneArchivePerFolder()
     {
-        // Limits before the content must not hide that the content is the phosting's, nor a cid
-        // that is not split that the next one is.
+        // Limits before the content must not hide that the content is the phosting's, and a cid
+        // that is not split must not keep the next cid from being split.
         string errorDocs = "<content><cid><content-file><errordocs file=\"example.com/error_docs.tgz\"/></content-file></cid>";
         string domain = "<phosting><limits><limit name=\"disk_space\">100</limit></limits>" + Backup.Content("example.com").Replace("<content>", errorDocs) + "</phosting>"
             + "<subdomain name=\"blog\">" + Backup.Content("example.com") + "</subdomain>"
