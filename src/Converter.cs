@@ -121,7 +121,7 @@ namespace zalnotor
             // missing from it.
             if (isNativeMailContentSkipped)
             {
-              return 115;
+              return ConverterErrorCodes.NativeMailContentSkipped;
             }
             return 0;
           }
@@ -135,7 +135,7 @@ namespace zalnotor
           {
             Log.OutToConsole = true;
             Log.Write(LogType.LOG_EXCEPTION, e);
-            return 1;
+            return ConverterErrorCodes.UnknownError;
           }
         }
 
@@ -175,7 +175,7 @@ namespace zalnotor
                     // are rejected here as well.
                     if(dumpVersion < new Version(8,6))
                     {
-                        throw new ConverterException(114, "Converting dumps from Zalnotor version less than 8.6 is deprecated");
+                        throw new ConverterException(ConverterErrorCodes.DeprecatedDumpVersion, "Converting dumps from Zalnotor version less than 8.6 is deprecated");
                     }
                     string _1stPass = GetTempFileName();
                     m_filesToDelete.Add(_1stPass, "Converted to 8.6");
@@ -452,7 +452,7 @@ namespace zalnotor
                           }
                           catch (ZipException e)
                           {
-                            ExceptionsProcesser.ProcessException(new ConverterException(10, string.Format("Zip error in file {0}", entry.Name), e));
+                            ExceptionsProcesser.ProcessException(new ConverterException(ConverterErrorCodes.ArchiveRepackError, string.Format("Zip error in file {0}", entry.Name), e));
                           }
                           catch (Exception e)
                           {

@@ -29,12 +29,12 @@ namespace zalnotor
             {
                 string force_msg = "Warning: " + ex.Message + Environment.NewLine +
                                    "restore of the converted backup may be unsuccessful in future";
-                Log.Write(LogType.LOG_WARNING, new ConverterException(1, force_msg, ex));
+                Log.Write(LogType.LOG_WARNING, new ConverterException(ConverterErrorCodes.ExceptionJustForLogError, force_msg, ex));
                 Console.WriteLine(force_msg);
             }
             else
             {
-              int code = 1;
+              int code = ConverterErrorCodes.UnknownError;
                 ConverterException convEx = ex as ConverterException;
                 if (convEx != null)
                 {

@@ -593,7 +593,7 @@ namespace zalnotor
                             break;
                         default:
 
-                            throw new ConverterFatalException(3,
+                            throw new ConverterFatalException(ConverterErrorCodes.WrongXmlStructure,
                                                               string.Format("Unexpected placment of '{0}' cid: {1}",
                                                                             cidType, lastElementName));
                     }
@@ -629,7 +629,7 @@ namespace zalnotor
                             break;
                         default:
 
-                            throw new ConverterFatalException(3,
+                            throw new ConverterFatalException(ConverterErrorCodes.WrongXmlStructure,
                                                               string.Format("Unexpected placment of 'attaches' cid: {0}",
                                                                             lastElementName));
                     }
