@@ -157,9 +157,8 @@ namespace zalnotor
             }
 
             string obj_dir = result.ToString();
-            int buggy_name_length_threshold = obj_dir.Length;
             string idSeparator = !string.IsNullOrEmpty(id) ? "_" + id : "";
-            if (buggy_name_length_threshold > maxLen)
+            if (obj_dir.Length > maxLen)
             {
                 // Names within the limit keep no id suffix, so two short names that map to the
                 // same string still collide.

@@ -106,8 +106,7 @@ namespace zalnotor.Actions
     {
         public static ArchiveAction Create(string destinationPath)
         {
-            ArchiveAction archiveAction = new ArchiveAction(destinationPath);
-            return archiveAction;
+            return new ArchiveAction(destinationPath);
         }
 
         public static ArchiveAction Create(string sourcePath, bool isDir, string destinationPath)
@@ -373,14 +372,12 @@ namespace zalnotor.Actions
     {
         public static SubpathArchiveAction Create(string destinationPath)
         {
-            SubpathArchiveAction archiveAction = new SubpathArchiveAction(destinationPath);
-            return archiveAction;
+            return new SubpathArchiveAction(destinationPath);
         }
 
         public static SubpathArchiveAction Create(string subpath, string destinationPath)
         {
-            SubpathArchiveAction archiveAction = new SubpathArchiveAction(subpath, destinationPath);
-            return archiveAction;
+            return new SubpathArchiveAction(subpath, destinationPath);
         }
 
         public static SubpathArchiveAction Create(string subpath, string sourcePath, bool isDir, string destinationPath)

@@ -17,8 +17,7 @@ namespace zalnotor.Actions
         /// <returns>Созданная задача</returns>
         public static DoubleArchiveAction Create(string destinationPath)
         {
-            DoubleArchiveAction result = new DoubleArchiveAction(destinationPath);
-            return result;
+            return new DoubleArchiveAction(destinationPath);
         }
 
         /// <summary>
