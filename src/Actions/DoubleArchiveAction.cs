@@ -1,167 +1,165 @@
-using System.Collections.Generic;
+using System;
+using System.Linq;
+
+
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace zalnotor.Actions
 {
-    /// <summary>
-    /// Factory helpers; the overloads with a source also register it as the first item of the
-    /// action.
-    /// </summary>
-    static class DoubleArchiveActionCreator
-    {
-        /// <summary>
-        /// Создает задачу, производящую архивацию данных из архива в архиваю
-        /// Путь к архиву на диске задается первым би псоследним параметром
-        /// </summary>
-        /// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
-        /// <returns>Созданная задача</returns>
-        public static DoubleArchiveAction Create(string destinationPath)
-        {
-            return new DoubleArchiveAction(destinationPath);
-        }
+	/// <summary>
+	/// Factory helpers; the overloads with a source also register it as the first item of the
+	/// action.
+	/// </summary>
+	static class DoubleArchiveActionCreator
+	{
+		/// <summary>
+		/// Создает задачу, производящую архивацию данных из архива в архиваю
+		/// Путь к архиву на диске задается первым би псоследним параметром
+		/// </summary>
+		/// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
+		/// <returns>Созданная задача</returns>
+		public static DoubleArchiveAction Create(string destinationPath)
+		{
+			return new DoubleArchiveAction(destinationPath);
+		}
 
-        /// <summary>
-        /// Создает задачу, производящую архивацию данных из архива в архиваю
-        /// Путь к архиву на диске задается первым би псоследним параметром
-        /// </summary>
-        /// <param name="sourcePath">путь к папке или архиву, из которых нужно брать архивируемые файлы</param>
-        /// <param name="isDir">параметр, указывающий, является ли источник - папокй или файлом</param>
-        /// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
-        /// <returns>Созданная задача</returns>
-        public static DoubleArchiveAction Create(string sourcePath, bool isDir, string destinationPath)
-        {
-            DoubleArchiveAction result = new DoubleArchiveAction(isDir, destinationPath);
-            result.AddItem(isDir, sourcePath);
-            return result;
-        }
+		/// <summary>
+		/// Создает задачу, производящую архивацию данных из архива в архиваю
+		/// Путь к архиву на диске задается первым би псоследним параметром
+		/// </summary>
+		/// <param name="sourcePath">путь к папке или архиву, из которых нужно брать архивируемые файлы</param>
+		/// <param name="isDir">параметр, указывающий, является ли источник - папокй или файлом</param>
+		/// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
+		/// <returns>Созданная задача</returns>
+		public static DoubleArchiveAction Create(string sourcePath, bool isDir, string destinationPath)
+		{
+			DoubleArchiveAction result = new DoubleArchiveAction(isDir, destinationPath);
+			result.AddItem(isDir, sourcePath);
+			return result;
+		}
 
-        /// <summary>
-        /// Создает задачу, производящую архивацию данных из архива в архиваю
-        /// Путь к архиву на диске задается первым би псоследним параметром
-        /// </summary>
-        /// <param name="sourcePath">путь к папке или архиву, из которых нужно брать архивируемые файлы</param>
-        /// <param name="isDir">параметр, указывающий, является ли источник - папокй или файлом</param>
-        /// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
-        /// <returns>Созданная задача</returns>
-        public static DoubleArchiveAction Create(string sourcePath, bool isDir, string destinationPath, string arcPath)
-        {
-            DoubleArchiveAction result = new DoubleArchiveAction(isDir, destinationPath);
-            result.AddItem(isDir, sourcePath, arcPath);
-            return result;
-        }
-    }
+		/// <summary>
+		/// Создает задачу, производящую архивацию данных из архива в архиваю
+		/// Путь к архиву на диске задается первым би псоследним параметром
+		/// </summary>
+		/// <param name="sourcePath">путь к папке или архиву, из которых нужно брать архивируемые файлы</param>
+		/// <param name="isDir">параметр, указывающий, является ли источник - папокй или файлом</param>
+		/// <param name="destinationPath">путь к архиву, куда писать архиваруемые файлы</param>
+		/// <returns>Созданная задача</returns>
+		public static DoubleArchiveAction Create(string sourcePath, bool isDir, string destinationPath, string arcPath)
+		{
+			DoubleArchiveAction result = new DoubleArchiveAction(isDir, destinationPath);
+			result.AddItem(isDir, sourcePath, arcPath);
+			return result;
+		}
+	}
 
-    /// <summary>
-    /// Класс, позволяющий вложить файлы описанные в этой группе в файл,
-    /// описанный в другой группе(или последовательность групп).
-    /// Достигается это за счет использования повторной записи файлов.
-    /// </summary>
-    sealed class DoubleArciveActionItemGroup : ArchiveActionItem
-    {
-        private readonly string m_groupName;
-        private DoubleArchiveAction m_action;
+	/// <summary>
+	/// Double archive backup action.
+	/// Class for creating zip archives that contain another zip archives.
+	/// </summary>
+	internal class DoubleArchiveAction : ArchiveAction
+	{
+		/// <summary>
+		/// Non-null only during Close, for the group currently being written; reset to null
+		/// afterwards so ZipOut falls back to the outer stream.
+		/// </summary>
+		ZipOutputStream	m_innerStream = null;
 
-        string m_nameForRepack;
-        long m_positionForRepack;
-        ZipInputStream m_inputStream;
+		#region Public methods
 
-        public string GroupName
-        {
-            get
-            {
-                return m_groupName;
-            }
-        }
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		/// <param name="destinationPath">Destination path</param>
+		public DoubleArchiveAction(string destinationPath) : 
+			base (destinationPath)
+		{
+		} // End of DoubleArchiveAction
 
-        private List<IArchiveActionItem> m_grouppedItems = new List<IArchiveActionItem>();
-        private List<IArchiveActionItem> m_grouppedMemoryItems = new List<IArchiveActionItem>();
-        private List<ZipEntry> m_entriesToWrite = new List<ZipEntry>();
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		/// <param name="destinationPath">Destination path</param>
+		public DoubleArchiveAction(bool isDir, string destinationPath) :
+			base(isDir, destinationPath)
+		{
+		} // End of DoubleArchiveAction
 
-        public DoubleArciveActionItemGroup(DoubleArchiveAction action, string groupName)
-            : base(action, false, null)
-        {
-            m_action = action;
-            m_groupName = groupName;
-        }
+		public DoubleArchiveAction(bool isDir, string destinationPath, string arcPath):
+			base(isDir, destinationPath, arcPath)
+		{
+		}
 
+		/// <summary>
+		/// Zip output stream to write zip entries to.
+		/// </summary>
+		public override ICSharpCode.SharpZipLib.Zip.ZipOutputStream ZipOut
+		{
+			// While a group is being flushed this returns the inner stream, so items written
+			// through ZipOut land in that group's nested archive instead of the outer one.
+			get
+			{
+				// Use inner stream if it already exists
+				if (m_innerStream != null)
+					return m_innerStream;
 
-        /// <summary>
-        /// Перепаковка требуется, если хотя бы одна из групп вложенных файлов хочет перепаковки
-        /// </summary>
-        override public bool RepackNeeded(string name, long position)
-        {
-            foreach (IArchiveActionItem item in m_grouppedItems)
-            {
-                if (item.RepackNeeded(name, position))
-                {
-                    m_nameForRepack = name;
-                    m_positionForRepack = position;
+				// Call base class implementation
+				return base.ZipOut;
+			}
+			set
+			{
+				// Call base class implementation
+				base.ZipOut = value;
+			}
+		}
 
-                    return true;
-                }
-            }
+		/// <summary>
+		/// Close operation
+		/// </summary>
+		public override void Close()
+		{
+			// Export the groups; the ordinary items were written into the outer archive already
+			foreach (DoubleArciveActionItemGroup actionItem in m_items.OfType<DoubleArciveActionItemGroup>())
+			{
+				// Create entry
+				base.ZipOut.PutNextEntry(new ZipEntry(ZipEntry.CleanName(actionItem.GroupName + "/arc")));
 
-            return false;
-        }
+				// Initialize inner stream
+				m_innerStream = new ZipOutputStream(base.ZipOut);
+				// The inner zip must not close base.ZipOut when it is closed, since the outer
+				// archive still needs that stream for the next group's entry and for base.Close.
+				m_innerStream.IsStreamOwner = false;
 
-        /// <summary>
-        /// Nothing is written here; the entry and its stream are only recorded so Flush can write
-        /// them later, after the group's own archive has been started.
-        /// </summary>
-        override public void RepackItem(ZipInputStream archive, ZipEntry entry)
-        {
-            foreach (IArchiveActionItem item in m_grouppedItems)
-            {
-                if (item.RepackNeeded(m_nameForRepack, m_positionForRepack))
-                {
-                    m_entriesToWrite.Add(entry);
-                    m_inputStream = archive;
-                    break;
-                }
-            }
-        }
+				// Export data
+				actionItem.Flush();
 
-        public void AddMemoryItem(string archName, string data)
-        {
-            m_grouppedMemoryItems.Add(new ArchiveActionMemoryItem(m_action, archName, data));
-        }
+				// "Close" archive
+				m_innerStream.Close();
+			}
+			// "Close" inner stream
+			m_innerStream = null;
 
-        public void AddItem(string archivePath, bool isDir, string sourcePath)
-        {
-            m_grouppedItems.Add(new ArchiveActionItem(m_action, isDir, sourcePath, archivePath));
-        }
+			// Call base class implementation
+			base.Close();
+		} // End of Close
 
-        /// <summary>
-        /// Writes the collected entries, then the memory items, into the group's archive; must run
-        /// after every entry of the source has been seen.
-        /// </summary>
-        public void Flush()
-        {
-            foreach (ZipEntry zipEntry in m_entriesToWrite)
-            {
-                foreach (IArchiveActionItem archItem in m_grouppedItems)
-                {
-                    // Each collected entry goes only to the items that want its own name and
-                    // position.
-                    if (archItem.RepackNeeded(zipEntry.Name, zipEntry.Offset))
-                    {
-                        // Seeks back to the entry's offset in the source and rereads its header so
-                        // the item reads that entry's data rather than wherever the stream was
-                        // left.
-                        m_inputStream.Position = zipEntry.Offset;
-                        m_inputStream.ResetEntry();
-                        m_inputStream.GetNextEntry(false);
-                        archItem.RepackItem(m_inputStream, zipEntry);
-                    }
-                }
-            }
+		/// <summary>
+		///	Method for adding a group of items to export
+		/// </summary>
+		/// <param name="groupName">Group name</param>
+		public DoubleArciveActionItemGroup AddItemsGroup(string groupName)
+		{
+			// Groups are written in the order they were added, each as "<groupName>/arc" in the
+			// outer archive.
+			DoubleArciveActionItemGroup ret = new DoubleArciveActionItemGroup(this, groupName);
 
-            // Memory items run after the file entries; each writes its string once and sets its
-            // flag, so a second Flush skips them.
-            foreach (ArchiveActionMemoryItem memItem in m_grouppedMemoryItems)
-            {
-                memItem.RepackItem(m_inputStream, null);
-            }
-        }
-    }
+			m_items.Add(ret);
+
+			return ret;
+		}
+
+		#endregion
+
+	} // End of DoubleArchiveAction
 }
